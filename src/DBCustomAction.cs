@@ -602,7 +602,7 @@ namespace DALRITRO.Server.Setup.DBCustomAction
             {
                 // On failure to open the config file, the call is skipped and an empty string is
                 // returned.
-                ConfigFileHelper.DecryptConnectionString(helper.GetConnectionString());
+                connStr = ConfigFileHelper.DecryptConnectionString(helper.GetConnectionString());
             }
 
             return connStr;
