@@ -9,7 +9,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using DALRITRO.Server.Setup;
 using Stubs;
 using Xunit;
 
@@ -24,17 +23,17 @@ namespace DALRITRO.Server.Setup.DBCustomAction.Tests
         private const string Password = "s3cret";
         // "s3cret" encrypted with the salt of serverip 127.0.0.1, as the setup hands it over
         private const string EncryptedPassword = "LR1NyU8Ty36mufQ5NZm9OA==";
-        private static readonly string Journal = Path.Combine(Path.GetTempPath(), "DBCustomAction.Tests.journal");
-        private static readonly string Rows = Path.Combine(Path.GetTempPath(), "DBCustomAction.Tests.rows");
 
         private readonly string _root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private readonly string _app;
         private readonly string _windows;
         private readonly string _msiLog;
+        private readonly string _journal;
+        private readonly string _rows;
+        private readonly SqlServer _sqlServer;
 
         static DBCustomActionTests()
         {
-            new SqlServer(1433, Journal, Rows).Start();
             // Nobody is there to press OK: close every message box the custom action shows
             Thread closer = new Thread(delegate()
             {
@@ -62,20 +61,24 @@ namespace DALRITRO.Server.Setup.DBCustomAction.Tests
             _app = Path.Combine(_root, "app");
             _windows = Path.Combine(_root, "windows");
             _msiLog = Path.Combine(_root, "msi.log");
+            _journal = Path.Combine(_root, "journal.txt");
+            _rows = Path.Combine(_root, "rows.tsv");
             Directory.CreateDirectory(Path.Combine(_windows, "system32/config/systemprofile/Documents/IISExpress/config"));
             Directory.CreateDirectory(Path.Combine(_app, "backup/Script"));
             Directory.CreateDirectory(Path.Combine(_root, "report/Reports"));
             File.WriteAllText(Path.Combine(_root, "report/Reports/clients.rdlc"), "<Report />");
             ZipFile.CreateFromDirectory(Path.Combine(_root, "report"), Path.Combine(_app, "Report.zip"));
             Environment.SetEnvironmentVariable("windir", _windows);
-            File.WriteAllText(Journal, string.Empty);
-            File.WriteAllText(Rows, string.Empty);
-            // Every connection logs in anew, so that the journal shows each login
+            File.WriteAllText(_journal, string.Empty);
+            _sqlServer = new SqlServer(1433, _journal, _rows);
+            _sqlServer.Start();
+            // No connection to an earlier test's server is taken from the pools
             SqlConnection.ClearAllPools();
         }
 
         public void Dispose()
         {
+            _sqlServer.Stop();
             // Not Directory.Delete: under MONO_IOMAP it can't remove a folder with a backslash in its name
             Process.Start("rm", "-rf \"" + _root + "\"").WaitForExit();
         }
@@ -91,7 +94,7 @@ namespace DALRITRO.Server.Setup.DBCustomAction.Tests
             WriteScript("database.sql", "CREATE TABLE TBL_Misc (ID nvarchar(36))\nGO\n");
             WriteScript("procedure.sql", "-- procedures\n/*\nCREATE PROCEDURE Old AS SELECT 0\n*/\nCREATE PROCEDURE P1 AS SELECT 1\nGO\n\nCREATE PROCEDURE P2 AS\n    SELECT 2\nGO\n");
             // Only flat names are converted, the first row of a name wins, the description is cut at its backslash
-            File.WriteAllText(Rows, "Domain\tDescription\nCORP\tcorp.local\\Sales\nCORP\tother.local\ncorp.local\tnot.flat\nHR\t\n");
+            File.WriteAllText(_rows, "Domain\tDescription\nCORP\tcorp.local\\Sales\nCORP\tother.local\ncorp.local\tnot.flat\nHR\t\n");
 
             Run("/dbType=1", "/dbAddress=.", "/userName=", "/password=", "/port=8080");
 
@@ -137,7 +140,7 @@ namespace DALRITRO.Server.Setup.DBCustomAction.Tests
             Directory.CreateDirectory(Path.Combine(_app, "App_Data/backup/2000-01-01 00.00.00"));
             File.WriteAllText(Path.Combine(_app, "App_Data/SCDB.MDF"), "database");
             Directory.CreateDirectory(Path.Combine(_app, "Logs"));
-            File.WriteAllText(Journal, string.Empty);
+            File.WriteAllText(_journal, string.Empty);
 
             Run("/u");
 
@@ -204,10 +207,10 @@ namespace DALRITRO.Server.Setup.DBCustomAction.Tests
         /// <summary>
         /// What the stand-in journaled, less the logins and the connection numbers
         /// </summary>
-        private static List<string> Entries()
+        private List<string> Entries()
         {
             List<string> entries = new List<string>();
-            foreach (string line in File.ReadAllLines(Journal))
+            foreach (string line in File.ReadAllLines(_journal))
             {
                 string entry = line.Substring(line.IndexOf(' ') + 1);
                 if (!entry.StartsWith("LOGIN"))
@@ -218,7 +221,7 @@ namespace DALRITRO.Server.Setup.DBCustomAction.Tests
             return entries;
         }
 
-        private static void AssertEntries(params string[] expected)
+        private void AssertEntries(params string[] expected)
         {
             List<string> entries = Entries();
             Assert.True(expected.Length == entries.Count, string.Join(Environment.NewLine, entries.ToArray()));
@@ -231,9 +234,9 @@ namespace DALRITRO.Server.Setup.DBCustomAction.Tests
         /// <summary>
         /// The login of the connection that sent the entry
         /// </summary>
-        private static string LoginOf(string entry)
+        private string LoginOf(string entry)
         {
-            string[] lines = File.ReadAllLines(Journal);
+            string[] lines = File.ReadAllLines(_journal);
             string connection = Array.Find(lines, delegate(string line) { return line.Contains("] " + entry); }).Split(' ')[0];
             string login = Array.Find(lines, delegate(string line) { return line.StartsWith(connection + " LOGIN"); });
             return login.Substring(connection.Length + 1);

@@ -2,7 +2,8 @@
 // that Mono's SqlClient uses (prelogin without TLS, SQL or integrated login, SQL batches, sp_executesql
 // RPCs with nvarchar parameters, begin/commit/rollback requests) and executes no SQL: it journals what
 // each connection sends and answers done. A batch starting with RAISERROR fails with its text; a SELECT
-// returns the rows of a tab-separated file (first line: column names), which stand for the database.
+// returns the rows of a tab-separated file (first line: column names), which stand for the database, or
+// without one an empty result.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -361,7 +362,7 @@ namespace Stubs
         private void WriteRows(BinaryWriter writer)
         {
             List<string[]> rows = new List<string[]>();
-            if (_rowsFile != null)
+            if (_rowsFile != null && File.Exists(_rowsFile))
             {
                 foreach (string line in File.ReadAllLines(_rowsFile))
                 {
