@@ -801,9 +801,13 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                                     }
                                     else if (line.StartsWith("/*", StringComparison.InvariantCulture)) // Beginning of SQL comment block
                                     {
-                                        inSqlComment++;
+                                        // A comment closed on the same line opens no block
+                                        if (line.IndexOf("*/", 2, StringComparison.InvariantCulture) < 0)
+                                        {
+                                            inSqlComment++;
+                                        }
                                     }
-                                    else if (line.StartsWith("*/", StringComparison.InvariantCulture)) // End of SQL comment block
+                                    else if (line.StartsWith("*/", StringComparison.InvariantCulture) || (inSqlComment > 0 && line.EndsWith("*/", StringComparison.InvariantCulture))) // End of SQL comment block
                                     {
                                         inSqlComment--;
                                     }
@@ -831,6 +835,14 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                                             cmdTxt.AppendLine(lines[lineNumber]);
                                         }
                                     }
+                                }
+
+                                // The last batch runs too when no GO follows it
+                                if (cmdTxt.Length > 0)
+                                {
+                                    LogMessage(EventLogEntryType.Information, "About to execute SQL command:{0}{1}", Environment.NewLine, cmdTxt);
+                                    command.CommandText = cmdTxt.ToString();
+                                    command.ExecuteNonQuery();
                                 }
                             }
                             transaction.Commit();

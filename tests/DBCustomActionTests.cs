@@ -92,7 +92,8 @@ namespace DALRITRO.Server.Setup.DBCustomAction.Tests
                 "<configuration><connectionStrings><add name=\"scdb\" connectionString=\"Data Source=.;AttachDbFilename=" + dataFile + ";Integrated Security=True\" /></connectionStrings></configuration>");
             Directory.CreateDirectory(Path.Combine(_windows, "Temp/CreateSCDB"));
             WriteScript("database.sql", "CREATE TABLE TBL_Misc (ID nvarchar(36))\nGO\n");
-            WriteScript("procedure.sql", "-- procedures\n/*\nCREATE PROCEDURE Old AS SELECT 0\n*/\nCREATE PROCEDURE P1 AS SELECT 1\nGO\n\nCREATE PROCEDURE P2 AS\n    SELECT 2\nGO\n");
+            // Comments closed on the line that opens them or at the end of a line, and a last batch with no GO after it
+            WriteScript("procedure.sql", "-- procedures\n/*\nCREATE PROCEDURE Old AS SELECT 0\n*/\n/* P1 */\nCREATE PROCEDURE P1 AS SELECT 1\nGO\n/* P2,\n   the last */\nCREATE PROCEDURE P2 AS\n    SELECT 2\n");
             // Only flat names are converted, the first row of a name wins, the description is cut at its backslash
             File.WriteAllText(_rows, "Domain\tDescription\nCORP\tcorp.local\\Sales\nCORP\tother.local\ncorp.local\tnot.flat\nHR\t\n");
 
