@@ -930,8 +930,8 @@ namespace DALRITRO.Server.Setup.DBCustomAction
         /// <param name="connectionString"></param>
         private void ConvertToDNSDomainName(string connectionString)
         {
-            List<string> dnsDomainList = new List<string>();
             List<string> netbiosDomainList = new List<string>();
+            List<string> dnsDomainList = new List<string>();
 
             // We just handle organizational with domain name attribute here
             string sqlCommand = @"SELECT c.Domain, g.Description FROM TBL_Client AS c INNER JOIN TBL_ClientGroup AS g ON c.GroupID = g.ID WHERE g.ClientGroupType = 'OU' OR g.ClientGroupType = 'DOMAIN'";
@@ -945,39 +945,39 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                         // lists always stay the same length and aligned by index.
                         if (!reader.IsDBNull(0) && !reader.IsDBNull(1))
                         {
-                            string dnsDomain = reader.GetString(0);
-                            string netbiosDomain = reader.GetString(1);
-                            if ((!string.IsNullOrEmpty(netbiosDomain)) && (!string.IsNullOrEmpty(dnsDomain)))
+                            string netbiosDomain = reader.GetString(0);
+                            string dnsDomain = reader.GetString(1);
+                            if ((!string.IsNullOrEmpty(dnsDomain)) && (!string.IsNullOrEmpty(netbiosDomain)))
                             {
-                                dnsDomainList.Add(dnsDomain);
                                 netbiosDomainList.Add(netbiosDomain);
+                                dnsDomainList.Add(dnsDomain);
                             }
                         }
                     }
                 }
 
-                int len = dnsDomainList.Count; //Real domain counter
+                int len = netbiosDomainList.Count; //Real domain counter
                 Dictionary<string, string> distinctDomain = new Dictionary<string, string>();
                 for (int i = 0; i < len; i++)
                 {
-                    string dnsDomain = dnsDomainList[i];
+                    string netbiosDomain = netbiosDomainList[i];
                     // A value is treated as a flat name only when it has no dot after the first
                     // character, for example "CORP" but not "corp.local".
-                    if (dnsDomain.IndexOf(".", StringComparison.InvariantCulture) <= 0)
+                    if (netbiosDomain.IndexOf(".", StringComparison.InvariantCulture) <= 0)
                     {
                         // Only the first row seen for each flat name decides its replacement;
                         // later rows with the same name are ignored.
-                        if (!distinctDomain.ContainsKey(dnsDomain))
+                        if (!distinctDomain.ContainsKey(netbiosDomain))
                         {
-                            string netbiosDomain = netbiosDomainList[i];
+                            string dnsDomain = dnsDomainList[i];
                             // The group description is cut at the first backslash. For example,
                             // "corp.local\Sales" becomes "corp.local".
-                            int backwardIndex = netbiosDomain.IndexOf("\\", StringComparison.InvariantCulture);
-                            if (backwardIndex > -1)
+                            int backslashIndex = dnsDomain.IndexOf("\\", StringComparison.InvariantCulture);
+                            if (backslashIndex > -1)
                             {
-                                netbiosDomain = netbiosDomain.Substring(0, backwardIndex);
+                                dnsDomain = dnsDomain.Substring(0, backslashIndex);
                             }
-                            distinctDomain.Add(dnsDomain, netbiosDomain);
+                            distinctDomain.Add(netbiosDomain, dnsDomain);
                         }
                     }
                 }
@@ -991,16 +991,16 @@ namespace DALRITRO.Server.Setup.DBCustomAction
 
                 for (int j = 0; j < distinctLen; j++)
                 {
-                    string dnsDomain = distinctDomain.ElementAt(j).Key;
-                    string netbiosDomain = distinctDomain.ElementAt(j).Value;
-                    LogMessage(EventLogEntryType.Information, "Converting flat domain name \"{0}\" to DNS domain name \"{1}\".", dnsDomain, netbiosDomain);
+                    string netbiosDomain = distinctDomain.ElementAt(j).Key;
+                    string dnsDomain = distinctDomain.ElementAt(j).Value;
+                    LogMessage(EventLogEntryType.Information, "Converting flat domain name \"{0}\" to DNS domain name \"{1}\".", netbiosDomain, dnsDomain);
                     sqlCommand = @"UPDATE c SET c.Domain=@dnsDomain FROM TBL_Client AS c INNER JOIN TBL_ClientGroup AS g ON c.GroupID = g.ID WHERE c.Domain=@netbiosDomain AND (g.ClientGroupType = 'OU' OR g.ClientGroupType = 'DOMAIN')";
                     SqlParameter[] paras = new SqlParameter[] {
-                       new SqlParameter("@dnsDomain", netbiosDomain),
-                       new SqlParameter("@netbiosDomain", dnsDomain)
+                       new SqlParameter("@dnsDomain", dnsDomain),
+                       new SqlParameter("@netbiosDomain", netbiosDomain)
                     };
-                    int len2 = SqlHelper.ExecuteNonQuery(connectionString, CommandType.Text, sqlCommand, paras);
-                    LogMessage(EventLogEntryType.Information, "Domain process is completed. Updated client entries: {0}.", len2);
+                    int updatedEntries = SqlHelper.ExecuteNonQuery(connectionString, CommandType.Text, sqlCommand, paras);
+                    LogMessage(EventLogEntryType.Information, "Domain process is completed. Updated client entries: {0}.", updatedEntries);
                 }
 
             }
