@@ -169,13 +169,12 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                         // This only matches the exact text "Initial Catalog=scdb", which the
                         // builder emits for the external case. The embedded connection string has
                         // no catalog and is passed through unchanged.
-                        string mastsql = connectionString.Replace("Initial Catalog=scdb", "Initial Catalog=master");
+                        string masterConnectionString = connectionString.Replace("Initial Catalog=scdb", "Initial Catalog=master");
 
-                        SqlHelper.ExecuteNonQuery(mastsql, System.Data.CommandType.Text, sql);
-                        mastsql = connectionString;
+                        SqlHelper.ExecuteNonQuery(masterConnectionString, System.Data.CommandType.Text, sql);
                         // The new database is filled from database.sql. With false, a script error
                         // is shown in a message box and does not stop the install.
-                        ExecuteSQLScript(mastsql, fileName, false);
+                        ExecuteSQLScript(connectionString, fileName, false);
                     }
                 }
 
@@ -188,18 +187,18 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                     string fileName = Path.Combine(installpath, @"backup\Script\procedure.sql");
                     if (File.Exists(fileName))
                     {
-                        string csql = connectionString;
+                        string scriptConnectionString = connectionString;
                         #region Working with the scenario using custom database and log file
                         // The placeholder never starts the string, so a position greater than zero
                         // is enough. It is replaced by the physical App_Data path for this
                         // connection only. The stored connection string keeps the placeholder.
-                        if (csql.IndexOf("|DataDirectory|") > 0)
+                        if (scriptConnectionString.IndexOf("|DataDirectory|") > 0)
                         {
-                            csql = csql.Replace("|DataDirectory|", Path.Combine(installpath, "App_Data"));
+                            scriptConnectionString = scriptConnectionString.Replace("|DataDirectory|", Path.Combine(installpath, "App_Data"));
                         }
                         #endregion
-                        ExecuteSQLScript(csql, fileName, false);
-                        ConvertToDNSDomainName(csql);
+                        ExecuteSQLScript(scriptConnectionString, fileName, false);
+                        ConvertToDNSDomainName(scriptConnectionString);
 
                         #region Working with the action of migrating from embedded SQL server to SQL Express
                         // This step applies only when an external database was chosen. The same
@@ -214,23 +213,23 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                                 {
                                     // The current service state is recorded here, so the service
                                     // can be stopped again afterwards if it was stopped before.
-                                    bool isRunAfterCreation = ServiceUtil.IsRun(sqlExpress);
-                                    if (!isRunAfterCreation)
+                                    bool wasRunning = ServiceUtil.IsRun(sqlExpress);
+                                    if (!wasRunning)
                                     {
                                         ServiceUtil.StarService(sqlExpress);
                                     }
 
-                                    csql = string.Format("Data Source=.\\SQLEXPRESS;AttachDbFilename={0}\\scdb.mdf;Integrated Security=True;User Instance=False;Pooling=True;Connection Timeout=100;Min Pool Size=10;Max Pool Size=100",
+                                    scriptConnectionString = string.Format("Data Source=.\\SQLEXPRESS;AttachDbFilename={0}\\scdb.mdf;Integrated Security=True;User Instance=False;Pooling=True;Connection Timeout=100;Min Pool Size=10;Max Pool Size=100",
                                             dbFilePath);
 
                                     // With true, a script failure is thrown into the catch below,
                                     // which only logs it. In that case the service is not stopped
                                     // again.
-                                    ExecuteSQLScript(csql, fileName, true);
-                                    ConvertToDNSDomainName(csql);
+                                    ExecuteSQLScript(scriptConnectionString, fileName, true);
+                                    ConvertToDNSDomainName(scriptConnectionString);
 
                                     // If SQL server express is stopped before, it is stopped again
-                                    if (!isRunAfterCreation)
+                                    if (!wasRunning)
                                     {
                                         ServiceUtil.StopService(sqlExpress);
                                     }
@@ -342,12 +341,12 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                 #region Check the process of IIS express
                 // Trying to ensure that iisexpress being running
                 int totalSecond = 10;
-                int dtTime = 0;
+                int tries = 0;
                 do
                 {
                     // The loop checks at most 10 times, sleeping 1 s after each miss, so it waits
                     // about 10 s at most. A process that never starts is not reported.
-                    dtTime++;
+                    tries++;
                     if (Utility.IsRunningProcess("iisexpress"))
                     {
                         break;
@@ -355,7 +354,7 @@ namespace DALRITRO.Server.Setup.DBCustomAction
 
                     Thread.Sleep(1000);
                        
-                } while (dtTime < totalSecond);
+                } while (tries < totalSecond);
                 #endregion
             }
             catch (Exception e)
