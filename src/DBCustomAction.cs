@@ -12,8 +12,6 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using DALRITRO.Common;
 using System.Text.RegularExpressions;
 using DALRITRO.AddressManagement;
@@ -124,7 +122,7 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                     // path.
                     if (string.Compare(dbFilePath, "|DataDirectory|", true) == 0)
                     {
-                        dbFilePath = System.IO.Path.Combine(installpath, "App_Data");
+                        dbFilePath = Path.Combine(installpath, "App_Data");
                     }
                 }
                 else
@@ -143,7 +141,7 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                     connectionString = builder.ConnectionString;
                     // For an external server this is only a local folder for the access-right
                     // calls below; the database files live on the server.
-                    dbFilePath = System.IO.Path.Combine(installpath, "App_Data");
+                    dbFilePath = Path.Combine(installpath, "App_Data");
                 }
                 #endregion
 
@@ -171,7 +169,7 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                         // no catalog and is passed through unchanged.
                         string masterConnectionString = connectionString.Replace("Initial Catalog=scdb", "Initial Catalog=master");
 
-                        SqlHelper.ExecuteNonQuery(masterConnectionString, System.Data.CommandType.Text, sql);
+                        SqlHelper.ExecuteNonQuery(masterConnectionString, CommandType.Text, sql);
                         // The new database is filled from database.sql. With false, a script error
                         // is shown in a message box and does not stop the install.
                         ExecuteSQLScript(connectionString, fileName, false);
@@ -570,7 +568,7 @@ namespace DALRITRO.Server.Setup.DBCustomAction
             string tempDir = Path.Combine(installpath, "WebApp\\client\\t");
             if (Directory.Exists(tempDir))
             {
-                System.IO.Directory.Delete(tempDir, true);
+                Directory.Delete(tempDir, true);
             }
             string[] dir = Directory.GetDirectories(Path.Combine(installpath, "WebApp\\client"));
             Directory.CreateDirectory(tempDir);
