@@ -464,13 +464,13 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                 throw new Exception("The path \"" + dllFileName + "\" does not exist");
             }
 
-            ProcessStartInfo gacution = new ProcessStartInfo("\"" + gacUtilityPath + "\"", "/i \"" + dllFileName + "\"");
-            gacution.CreateNoWindow = true;
-            gacution.UseShellExecute = false;
-            Process gacInstall = new Process();
-            gacInstall.StartInfo = gacution;
-            gacInstall.Start();
-            gacInstall.WaitForExit();
+            ProcessStartInfo startInfo = new ProcessStartInfo("\"" + gacUtilityPath + "\"", "/i \"" + dllFileName + "\"");
+            startInfo.CreateNoWindow = true;
+            startInfo.UseShellExecute = false;
+            Process gacProcess = new Process();
+            gacProcess.StartInfo = startInfo;
+            gacProcess.Start();
+            gacProcess.WaitForExit();
         }
 
         /// <summary>
@@ -483,13 +483,13 @@ namespace DALRITRO.Server.Setup.DBCustomAction
                 throw new Exception("The path \"" + gacUtilityPath + "\" does not exist");
             }
 
-            ProcessStartInfo gacution = new ProcessStartInfo("\"" + gacUtilityPath + "\"", "/u \"" + dllFileName + "\"");
-            gacution.CreateNoWindow = true;
-            gacution.UseShellExecute = false;
-            Process gacInstall = new Process();
-            gacInstall.StartInfo = gacution;
-            gacInstall.Start();
-            gacInstall.WaitForExit();
+            ProcessStartInfo startInfo = new ProcessStartInfo("\"" + gacUtilityPath + "\"", "/u \"" + dllFileName + "\"");
+            startInfo.CreateNoWindow = true;
+            startInfo.UseShellExecute = false;
+            Process gacProcess = new Process();
+            gacProcess.StartInfo = startInfo;
+            gacProcess.Start();
+            gacProcess.WaitForExit();
         }
 
         #region Clear temporary files created when run
